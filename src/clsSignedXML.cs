@@ -184,6 +184,9 @@ namespace ModuloPKI
             {
                 string strXPath = "";
 
+                if (bolValidCertEnCA)
+                    vdValidarCertEn(x509Cert);
+
                 this.sSecond        = DateTime.Now.Second.ToString();
                 this.sMilliSecond   = DateTime.Now.Millisecond.ToString();
                 sSig                = "TMSFirma_" + sSerialNumber + "_" + sDay + "-" + sMonth + "-" + sYear + "_"
@@ -1479,6 +1482,7 @@ namespace ModuloPKI
                 {
 
                     signedXml.LoadXml((XmlElement)xFirmaExistente);
+                    signedXml.SafeCanonicalizationMethods.Add(SignedXml.XmlDsigXPathTransformUrl);
 
                     if (signedXml.CheckSignature())
                         bolSiValida = "SI";
