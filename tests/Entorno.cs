@@ -75,8 +75,7 @@ namespace ModuloPKI.Tests
         {
             X509Store my = new X509Store(StoreName.My, StoreLocation.CurrentUser);
             my.Open(OpenFlags.ReadWrite);
-            foreach (X509Certificate2 c in my.Certificates)
-                my.Remove(c);
+            my.RemoveRange(my.Certificates);
             my.Close();
             foreach (Cert c in certs)
                 CertMgr("-add -c -p " + Clave + " My " + c.Pfx);
