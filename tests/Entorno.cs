@@ -75,7 +75,7 @@ namespace ModuloPKI.Tests
         {
             X509Store my = new X509Store(StoreName.My, StoreLocation.CurrentUser);
             my.Open(OpenFlags.ReadWrite);
-            my.RemoveRange(my.Certificates);
+            my.RemoveRange(new X509Certificate2Collection(my.Certificates));
             my.Close();
             foreach (Cert c in certs)
                 CertMgr("-add -c -p " + Clave + " My " + c.Pfx);
