@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Security.Cryptography.X509Certificates;
 using System.Xml;
 using Xunit;
 
@@ -111,6 +112,8 @@ namespace ModuloPKI.Tests
             doc.LoadXml(xml);
             XmlElement sig = (XmlElement)doc.SelectSingleNode("/TMS/FirmasXmlTMS/*[local-name()='Signature']");
             Assert.Equal(firma.s_GetIDFirma(), sig.GetAttribute("Id"));
+            Assert.Equal(Convert.ToBase64String(entorno.Firmante.X509.GetRSAPublicKey().ExportParameters(false).Modulus),
+                         sig.SelectSingleNode(".//*[local-name()='Modulus']").InnerText);
             XmlNode datos = sig.SelectSingleNode(".//*[local-name()='DatosFirma']");
             Assert.Equal(firma.s_GetIDFirma(), datos["IdFirma"].InnerText);
             Assert.Equal("CN=Firmante Prueba, O=ModuloPKI Pruebas", datos["Autor"].InnerText);

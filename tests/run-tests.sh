@@ -28,4 +28,8 @@ export no_proxy=127.0.0.1,localhost
 export PKI_TEST_DB="Provider=SQLOLEDB;Data Source=127.0.0.1;Initial Catalog=dbo;User ID=pki;Password=pki"
 export PKI_TEST_CA_URL="http://127.0.0.1:$port/validar?serial="
 export PKI_TEST_CA_FILE="$work/estados-ca.txt"
-dotnet test tests "$@"
+status=0
+dotnet test tests "$@" | tee "$work/salida.txt" || status=$?
+# The runner's summary as a plain closing line: "N passed, N failed".
+sed -nE 's/.*Failed: +([0-9]+), Passed: +([0-9]+).*/tests: \2 passed, \1 failed/p' "$work/salida.txt" | tail -n 1
+exit $status
