@@ -238,8 +238,8 @@ namespace ModuloPKI
             if (!Directory.Exists(sPathBaseDestino))
                 Directory.CreateDirectory(sPathBaseDestino);
 
-            if (!sPathBaseDestino.Substring(sPathBaseDestino.Length - 1, 1).Equals(@"\"))
-                sPathBaseDestino += @"\";
+            if (!sPathBaseDestino.Substring(sPathBaseDestino.Length - 1, 1).Equals(Path.DirectorySeparatorChar.ToString()))
+                sPathBaseDestino += Path.DirectorySeparatorChar.ToString();
 
             // TipoImagenFirma is stored from Path.GetExtension and so already starts with a dot. A
             // stored ".png" gives a name like "<guid>.png" with nothing added in between. The new
@@ -313,10 +313,10 @@ namespace ModuloPKI
             if (!Directory.Exists(sPathBaseLocal))
                 Directory.CreateDirectory(sPathBaseLocal);
 
-            // The path is trimmed first so that trailing spaces do not hide an existing backslash
+            // The path is trimmed first so that trailing spaces do not hide an existing separator
             // before the file name is appended.
-            if (!sPathBaseLocal.Substring(sPathBaseLocal.Length - 1, 1).EndsWith(@"\"))
-                sPathBaseLocal += @"\";
+            if (!sPathBaseLocal.Substring(sPathBaseLocal.Length - 1, 1).EndsWith(Path.DirectorySeparatorChar.ToString()))
+                sPathBaseLocal += Path.DirectorySeparatorChar.ToString();
 
             XmlDocument xDoc = new XmlDocument();
             xDoc.XmlResolver = null;
@@ -367,7 +367,7 @@ namespace ModuloPKI
                     if (sTipoImagen.Length > 0)
                         sTipoImagen = "." + sTipoImagen;
                     sPathImagen = sPathBaseLocal + sIdImagenFirma + sTipoImagen;
-                    // An IdFirma such as "..\x" resolves to a path outside the base folder and is
+                    // An IdFirma such as "../x" resolves to a path outside the base folder and is
                     // rejected here. The exception is swallowed below, so that entry is only
                     // skipped.
                     if (!bRutaDentroDeBase(sPathBaseLocal, sPathImagen))
@@ -404,8 +404,8 @@ namespace ModuloPKI
             String sBase = Path.GetFullPath(sPathBase);
             // The trailing separator keeps a sibling folder from counting as inside the base.
             // Without it, "C:\Base" would be a prefix of "C:\BaseX\a.png".
-            if (!sBase.EndsWith(@"\"))
-                sBase += @"\";
+            if (!sBase.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                sBase += Path.DirectorySeparatorChar.ToString();
             return Path.GetFullPath(sPath).StartsWith(sBase, StringComparison.OrdinalIgnoreCase);
         }
         /// <summary>
