@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
-using System.Security.Cryptography.X509Certificates;
 using Xunit;
 
 namespace ModuloPKI.Tests
@@ -55,17 +54,6 @@ namespace ModuloPKI.Tests
             firma.strSeleccionarCertificado(f.Year.ToString(), f.Month.ToString(), f.Day.ToString(),
                 f.Hour.ToString(), f.Minute.ToString(), f.Second.ToString(), "", "");
             return firma.sFirmarXML2(xml, "Dato", ",", false, 1, 1, imagen);
-        }
-
-        // Entorno.UsarEnMy empties the store by walking the collection it removes from, which Mono
-        // refuses unless the store is already empty.
-        private void UsarEnMy(Cert cert)
-        {
-            X509Store my = new X509Store(StoreName.My, StoreLocation.CurrentUser);
-            my.Open(OpenFlags.ReadWrite);
-            my.RemoveRange(new X509Certificate2Collection(my.Certificates));
-            my.Close();
-            entorno.UsarEnMy(cert);
         }
 
         private static string DatosFirma(string id, string imagen)
@@ -133,12 +121,12 @@ namespace ModuloPKI.Tests
             string xml = Firmar("<TMS><Dato>uno</Dato></TMS>", png);
             try
             {
-                UsarEnMy(entorno.Firmante2);
+                entorno.UsarEnMy(entorno.Firmante2);
                 xml = Firmar(xml, jpg);
             }
             finally
             {
-                UsarEnMy(entorno.Firmante);
+                entorno.UsarEnMy(entorno.Firmante);
             }
             string archivo = Path.Combine(dir, "firmado.xml"), carpeta = Path.Combine(dir, "extraidas");
             File.WriteAllText(archivo, xml);
