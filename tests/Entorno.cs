@@ -86,19 +86,8 @@ namespace ModuloPKI.Tests
             File.AppendAllText(ArchivoCA, serial + " " + estado + "\n");
         }
 
-        public static void Sql(string sql, params object[] valores)
-        {
-            using (MySqlConnection con = new MySqlConnection(ConexionBD.Substring(ConexionBD.IndexOf(';') + 1)))
-            {
-                con.Open();
-                MySqlCommand cmd = new MySqlCommand(sql, con);
-                foreach (object v in valores)
-                    cmd.Parameters.Add(new MySqlParameter { Value = v });
-                cmd.ExecuteNonQuery();
-            }
-        }
-
-        public static object Valor(string sql, params object[] valores)
+        // Runs the SQL on the test database (? placeholders take the values in order); gives the first column of the first row.
+        public static object Sql(string sql, params object[] valores)
         {
             using (MySqlConnection con = new MySqlConnection(ConexionBD.Substring(ConexionBD.IndexOf(';') + 1)))
             {

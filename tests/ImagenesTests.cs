@@ -67,8 +67,8 @@ namespace ModuloPKI.Tests
         {
             string ruta = Imagen("firma.png", 20, 10), usuario = Usuario(null, null);
             new clsImages { StringConnectionBD = Entorno.ConexionBD }.vdGuardarImagenFirma(ruta, usuario, false);
-            Assert.Equal(File.ReadAllBytes(ruta), Entorno.Valor("SELECT ImagenFirma FROM USUARIO WHERE id_usuario = ?", usuario));
-            Assert.Equal(".png", Entorno.Valor("SELECT TipoImagenFirma FROM USUARIO WHERE id_usuario = ?", usuario));
+            Assert.Equal(File.ReadAllBytes(ruta), Entorno.Sql("SELECT ImagenFirma FROM USUARIO WHERE id_usuario = ?", usuario));
+            Assert.Equal(".png", Entorno.Sql("SELECT TipoImagenFirma FROM USUARIO WHERE id_usuario = ?", usuario));
             Assert.True(File.Exists(ruta));
         }
 
@@ -95,11 +95,11 @@ namespace ModuloPKI.Tests
             imagenes.StringConnectionBD = Entorno.ConexionBD.Replace("Password=pki", "Password=mala");
             Assert.Throws<Exception>(() => imagenes.vdGuardarImagenFirma(ruta, usuario, true));
             Assert.True(File.Exists(ruta));
-            Assert.Null(Entorno.Valor("SELECT TipoImagenFirma FROM USUARIO WHERE id_usuario = ?", usuario) as string);
+            Assert.Null(Entorno.Sql("SELECT TipoImagenFirma FROM USUARIO WHERE id_usuario = ?", usuario) as string);
             imagenes.StringConnectionBD = Entorno.ConexionBD;
             imagenes.vdGuardarImagenFirma(ruta, usuario, true);
             Assert.False(File.Exists(ruta));
-            Assert.Equal(".png", Entorno.Valor("SELECT TipoImagenFirma FROM USUARIO WHERE id_usuario = ?", usuario));
+            Assert.Equal(".png", Entorno.Sql("SELECT TipoImagenFirma FROM USUARIO WHERE id_usuario = ?", usuario));
         }
 
         [Fact]
