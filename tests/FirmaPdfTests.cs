@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.RegularExpressions;
 using Org.BouncyCastle.Cms;
@@ -89,17 +88,6 @@ namespace ModuloPKI.Tests
             return Tuple.Create(pagina, x, y);
         }
 
-        // Entorno.UsarEnMy removes from My while it goes through it, which Mono refuses once My holds a
-        // certificate: My is emptied first.
-        private void UsarEnMy(Cert cert)
-        {
-            X509Store my = new X509Store(StoreName.My, StoreLocation.CurrentUser);
-            my.Open(OpenFlags.ReadWrite);
-            my.RemoveRange(new X509Certificate2Collection(my.Certificates));
-            my.Close();
-            entorno.UsarEnMy(cert);
-        }
-
         [Fact]
         public void FirmaPdf()
         {
@@ -150,13 +138,13 @@ namespace ModuloPKI.Tests
             clsSignedXML firma = Firma();
             try
             {
-                UsarEnMy(entorno.Firmante2);
+                entorno.UsarEnMy(entorno.Firmante2);
                 ex = Assert.Throws<Exception>(() => Firmar(firma, 1, 10, 10, 842));
                 Assert.Contains("No fue posible seleccionar el certificado digital", ex.Message);
             }
             finally
             {
-                UsarEnMy(entorno.Firmante);
+                entorno.UsarEnMy(entorno.Firmante);
             }
         }
     }
