@@ -81,6 +81,16 @@ namespace ModuloPKI.Tests
                 CertMgr("-add -c -p " + Clave + " My " + c.Pfx);
         }
 
+        // A clsSignedXML with the certificate chosen for a date an hour (and some years) from now.
+        public static clsSignedXML Elegir(int iAnios = 0)
+        {
+            clsSignedXML firma = new clsSignedXML();
+            DateTime f = DateTime.Now.AddHours(1).AddYears(iAnios);
+            firma.vdSeleccionarCertificado(f.Year.ToString(), f.Month.ToString(), f.Day.ToString(),
+                                           f.Hour.ToString(), f.Minute.ToString(), f.Second.ToString(), "", "");
+            return firma;
+        }
+
         public static void EstadoCA(string serial, string estado)
         {
             File.AppendAllText(ArchivoCA, serial + " " + estado + "\n");

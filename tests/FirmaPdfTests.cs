@@ -58,10 +58,7 @@ namespace ModuloPKI.Tests
 
         private static clsSignedXML Firma()
         {
-            clsSignedXML firma = new clsSignedXML();
-            DateTime f = DateTime.Now.AddHours(1);
-            firma.vdSeleccionarCertificado(f.Year.ToString(), f.Month.ToString(), f.Day.ToString(),
-                f.Hour.ToString(), f.Minute.ToString(), f.Second.ToString(), "", "");
+            clsSignedXML firma = Entorno.Elegir();
             firma.signature_Reason = "Aprobado";
             firma.signature_ContactInfo = "firmas@prueba";
             firma.signature_Location = "Bogota";

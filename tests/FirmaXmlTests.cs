@@ -18,15 +18,6 @@ namespace ModuloPKI.Tests
             this.entorno = entorno;
         }
 
-        private static clsSignedXML Elegir(string sIdCert = "", string sConexion = "", int iAnios = 0)
-        {
-            clsSignedXML firma = new clsSignedXML();
-            DateTime f = DateTime.Now.AddHours(1).AddYears(iAnios);
-            firma.vdSeleccionarCertificado(f.Year.ToString(), f.Month.ToString(), f.Day.ToString(),
-                                           f.Hour.ToString(), f.Minute.ToString(), f.Second.ToString(), sIdCert, sConexion);
-            return firma;
-        }
-
         private static bool Validar(string xml, string sX509, string sConexion, bool bAutorizado, string sUsuario,
                                     string sIdFirmaExterno, out string sReporte)
         {
@@ -152,10 +143,10 @@ namespace ModuloPKI.Tests
         {
             string usuario = Autorizar(entorno.Firmante.Serial, "Firmante Prueba", 0, true);
             string otro = Autorizar(entorno.Firmante.Serial, "Firmante Prueba", 0, false);
-            clsSignedXML firma = Elegir();
+            clsSignedXML firma = Entorno.Elegir();
             string xml = firma.sFirmarXML(Doc, "Dato,Otro", ",", false), reporte;
             string id = firma.s_GetIDFirma();
-            xml = Elegir().sFirmarXML(xml, "Otro", ",", false);
+            xml = Entorno.Elegir().sFirmarXML(xml, "Otro", ",", false);
 
             Assert.True(Validar(xml, "", Entorno.ConexionBD, true, usuario, "", out reporte), reporte);
             Assert.Contains("<DatosFirma ID='" + id + "' FirmaValida='SI'><Nodos>Dato,Otro</Nodos>", reporte);
@@ -176,7 +167,7 @@ namespace ModuloPKI.Tests
         [Fact]
         public void ReglasDeLaValidacion()
         {
-            string xml = Elegir().sFirmarXML(Doc, "Dato", ",", false), reporte;
+            string xml = Entorno.Elegir().sFirmarXML(Doc, "Dato", ",", false), reporte;
             Assert.Contains("Solo debe suministrar un parametro", Mensaje(() => Validar(xml, "x", Entorno.ConexionBD, false, "", "", out reporte)));
             Assert.Contains("Debe suministrar uno de los dos", Mensaje(() => Validar(xml, " ", "", false, "", "", out reporte)));
             Assert.False(Validar(Doc, "x", "", false, "", "", out reporte));
@@ -186,8 +177,8 @@ namespace ModuloPKI.Tests
         public void ReglasDeLaFirma()
         {
             Assert.Contains("Debe seleccionar un certificado", Mensaje(() => new clsSignedXML().sFirmarXML(Doc, "Dato", ",", false)));
-            Assert.Contains("no encontro Informacion para Firmar", Mensaje(() => Elegir().sFirmarXML(Doc, "Nada", ",", false)));
-            Assert.Contains("no se halla vigente", Mensaje(() => Elegir(iAnios: 3)));
+            Assert.Contains("no encontro Informacion para Firmar", Mensaje(() => Entorno.Elegir().sFirmarXML(Doc, "Nada", ",", false)));
+            Assert.Contains("no se halla vigente", Mensaje(() => Entorno.Elegir(iAnios: 3)));
         }
 
         [Fact]
@@ -196,11 +187,11 @@ namespace ModuloPKI.Tests
             try
             {
                 entorno.UsarEnMy(entorno.Revocado);
-                Assert.Contains("FIRMA2:: Algún certificado ha sido revocado", Mensaje(() => Elegir()));
+                Assert.Contains("FIRMA2:: Algún certificado ha sido revocado", Mensaje(() => Entorno.Elegir()));
                 entorno.UsarEnMy(entorno.NoConfiable);
-                Assert.Contains("FIRMA2:: Algún certificado en la cadena de certificados está basado en una Entidad Certificadora en la cual no se confia", Mensaje(() => Elegir()));
+                Assert.Contains("FIRMA2:: Algún certificado en la cadena de certificados está basado en una Entidad Certificadora en la cual no se confia", Mensaje(() => Entorno.Elegir()));
                 entorno.UsarEnMy();
-                Assert.Contains("Ha cancelado el proceso de Seleccion", Mensaje(() => Elegir()));
+                Assert.Contains("Ha cancelado el proceso de Seleccion", Mensaje(() => Entorno.Elegir()));
             }
             finally
             {
@@ -214,7 +205,7 @@ namespace ModuloPKI.Tests
             try
             {
                 entorno.UsarEnMy(entorno.Firmante2);
-                clsSignedXML firma = Elegir();
+                clsSignedXML firma = Entorno.Elegir();
                 firma.vdAsignarURL_CA(Entorno.UrlCA, "5000");
                 Assert.Contains("No Existe en la Entidad Certificadora", Mensaje(() => firma.sFirmarXML(Doc, "Dato", ",", true)));
                 Entorno.EstadoCA(entorno.Firmante2.SerialCA, "1");

@@ -49,11 +49,7 @@ namespace ModuloPKI.Tests
 
         private static string Firmar(string xml, string imagen)
         {
-            clsSignedXML firma = new clsSignedXML();
-            DateTime f = DateTime.Now.AddHours(1);
-            firma.strSeleccionarCertificado(f.Year.ToString(), f.Month.ToString(), f.Day.ToString(),
-                f.Hour.ToString(), f.Minute.ToString(), f.Second.ToString(), "", "");
-            return firma.sFirmarXML2(xml, "Dato", ",", false, 1, 1, imagen);
+            return Entorno.Elegir().sFirmarXML2(xml, "Dato", ",", false, 1, 1, imagen);
         }
 
         private static string DatosFirma(string id, string imagen)
