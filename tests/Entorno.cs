@@ -4,6 +4,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using MySqlConnector;
 using Xunit;
@@ -117,7 +118,11 @@ namespace ModuloPKI.Tests
                     " -days 365 -extfile hoja.ext -out " + nombre + ".pem");
             OpenSsl("pkcs12 -export -inkey " + nombre + ".key -in " + nombre + ".pem -out " + nombre + ".pfx -passout pass:" + Clave +
                     " -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1");
-            return new Cert { Pfx = Path.Combine(Dir, nombre + ".pfx"), X509 = new X509Certificate2(Path.Combine(Dir, nombre + ".pem")) };
+            Cert c = new Cert { Pfx = Path.Combine(Dir, nombre + ".pfx"), X509 = new X509Certificate2(Path.Combine(Dir, nombre + ".pem")) };
+            // Mono's store may leave out a key whose private exponent, exponent1, exponent2 or coefficient is shorter
+            // than usual (about one openssl key in twenty); read from the PFX such a value begins with a 0 byte.
+            RSAParameters k = ((RSA)new X509Certificate2(c.Pfx, Clave, X509KeyStorageFlags.Exportable).PrivateKey).ExportParameters(true);
+            return k.D[0] == 0 || k.DP[0] == 0 || k.DQ[0] == 0 || k.InverseQ[0] == 0 ? Hoja(nombre, sujeto, ca) : c;
         }
 
         private void OpenSsl(string args) { Ejecutar("openssl", args); }
