@@ -120,7 +120,8 @@ namespace ModuloPKI.Tests
                     " -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1");
             Cert c = new Cert { Pfx = Path.Combine(Dir, nombre + ".pfx"), X509 = new X509Certificate2(Path.Combine(Dir, nombre + ".pem")) };
             // Mono's store may leave out a key whose private exponent, exponent1, exponent2 or coefficient is shorter
-            // than usual (about one openssl key in twenty); read from the PFX such a value begins with a 0 byte.
+            // than usual (about one openssl key in twenty); read from the PFX such a value begins with a 0 byte, and then
+            // the certificate is made again with a new key.
             RSAParameters k = ((RSA)new X509Certificate2(c.Pfx, Clave, X509KeyStorageFlags.Exportable).PrivateKey).ExportParameters(true);
             return k.D[0] == 0 || k.DP[0] == 0 || k.DQ[0] == 0 || k.InverseQ[0] == 0 ? Hoja(nombre, sujeto, ca) : c;
         }
