@@ -14,6 +14,7 @@ using Winnovative.WnvHtmlConvert.PdfDocument;
 using Winnovative.WnvHtmlConvert;
 using System.Xml;
 using System.Diagnostics;
+using System.Security;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
@@ -451,6 +452,11 @@ namespace ModuloPKI
                 throw new Exception("** Message: " + ex_1.Message + " ** Source: " + ex_1.Source +
                                     " ** StackTrace: " + ex_1.StackTrace + " ** TargetSite: " + ex_1.TargetSite);
             }
+            finally
+            {
+                if (conBD != null)
+                    conBD.Close();
+            }
 
             strXMLFirmas = strXMLFirmas + "</XMLFirmas>\n";
 
@@ -621,16 +627,10 @@ namespace ModuloPKI
 
         public string strConvertFromBase64(string sBase64)
         {
-            string stxtThisChar     = "";
             string sStringUtf8      = "";
             byte[] saBytes          = Convert.FromBase64String(sBase64);
 
-            for (long i = 0; i < saBytes.LongLength; i++)
-            {
-                char cThisChar = Convert.ToChar(saBytes[i]);
-                stxtThisChar = Convert.ToString(cThisChar);
-                sStringUtf8 = sStringUtf8 + stxtThisChar;
-            }
+            sStringUtf8             = Encoding.UTF8.GetString(saBytes);
 
             return sStringUtf8;
         }
@@ -638,10 +638,9 @@ namespace ModuloPKI
 
         public void DescargarBinFromURL(string saveTo, string strUrl)
         {
-            System.IO.Stream stream = stGetStreamFromURL(strUrl, 999999999);
-            FileStream outputStream = new FileStream(saveTo, FileMode.Create, FileAccess.Write);
-            
-            ReadWriteStream(stream, outputStream);
+            using (System.IO.Stream stream = stGetStreamFromURL(strUrl, 999999999))
+            using (FileStream outputStream = new FileStream(saveTo, FileMode.Create, FileAccess.Write))
+                ReadWriteStream(stream, outputStream);
         }
 
         public void FirmarPDF(string sPathPDFIn, string sPathPDFOut, string sClavePDF, string sPathImgFirma, int iPaginaFirma, float x, float y)
@@ -833,11 +832,16 @@ namespace ModuloPKI
             cmd.Parameters.AddWithValue("?", strSerialNumber ?? "");
             OleDbDataReader rs  = cmd.ExecuteReader();
 
-            if ( !rs.Read() )
-                throw new Exception(sMsgError);
-
-            rs.Close();
-            conBD.Close();
+            try
+            {
+                if ( !rs.Read() )
+                    throw new Exception(sMsgError);
+            }
+            finally
+            {
+                rs.Close();
+                conBD.Close();
+            }
         }
 
         // Calcula las coordenadas donde se debe imprimir la nueva firma en el PDF
@@ -1071,9 +1075,8 @@ namespace ModuloPKI
                 
                 sNomFirmante    = sSubjectName;
 
-                CspParameters cp    = new CspParameters();
-                cp.Flags            = CspProviderFlags.UseMachineKeyStore;
-                rsa                 = new RSACryptoServiceProvider(cp);
+                // La clave privada del propio certificado, guardada con él en el almacén de la máquina
+                rsa                 = (RSACryptoServiceProvider)new X509Certificate2(cert).PrivateKey;
             }
         }
 
@@ -1197,6 +1200,17 @@ namespace ModuloPKI
 
             if (!sNomFirmante.Equals(""))
                 sNomFirmante    = sNomFirmante.Substring(iPosOld + 3).Trim();
+
+            if (bVerificarVigencia)
+            {
+                DateTime fechaActual    = DateTime.Parse(sFechaFirma + ' ' + sHoraFirma);
+
+                DateTime CertFechaIni   = DateTime.Parse(selectedCert.GetEffectiveDateString());
+                DateTime CertFechaFin   = DateTime.Parse(selectedCert.GetExpirationDateString());
+
+                if (fechaActual < CertFechaIni || fechaActual > CertFechaFin)
+                    throw new Exception("El certificado no se halla vigente.");
+            }
         }
 
         private void VerificarCertificado(CAPICOM.Certificate selectedCert, bool bVerificarVigencia, 
@@ -1469,7 +1483,7 @@ namespace ModuloPKI
                         sNodosNoFirmados += ",";
                     sNodosNoFirmados += Elem1.Name;
                     if (Elem1.Name.ToString().Equals("Signature"))
-                        sNodosNoFirmados += "@Id=" + Elem1.GetAttribute("Id");
+                        sNodosNoFirmados += "@Id=" + SecurityElement.Escape(Elem1.GetAttribute("Id"));
                 }
 
                 documentRoot.AppendChild(newRoot);
@@ -1484,7 +1498,13 @@ namespace ModuloPKI
                     signedXml.LoadXml((XmlElement)xFirmaExistente);
                     signedXml.SafeCanonicalizationMethods.Add(SignedXml.XmlDsigXPathTransformUrl);
 
-                    if (signedXml.CheckSignature())
+                    // La firma se verifica con la clave del certificado X509 de la firma, no con otra clave de su KeyInfo
+                    KeyInfoX509Data x509Data = null;
+                    foreach (KeyInfoClause clause in signedXml.KeyInfo)
+                        if (clause is KeyInfoX509Data)
+                            x509Data = (KeyInfoX509Data)clause;
+
+                    if (signedXml.CheckSignature((X509Certificate2)x509Data.Certificates[0], true))
                         bolSiValida = "SI";
 
                     bFirmaValida = bolSiValida.Equals("SI");
@@ -1527,13 +1547,14 @@ namespace ModuloPKI
                         sVersionPKI = nodeVersionPKI.InnerText;
                 }
 
-                sDatosFirma = "<DatosFirma ID='"    + sIdFirma
+                sDatosFirma = "<DatosFirma ID='"    + SecurityElement.Escape(sIdFirma)
                                 + "' FirmaValida='" + bolSiValida + "'>"
                                 + sNodosNoFirmados + "<Autor>"    + sAutor
-                                + "</Autor><Fecha>" + sFecha              + "</Fecha><Hora>" + sHora
-                                + "</Hora><NoCertificado>" + sSerialNumber
+                                + "</Autor><Fecha>" + SecurityElement.Escape(sFecha)
+                                + "</Fecha><Hora>" + SecurityElement.Escape(sHora)
+                                + "</Hora><NoCertificado>" + SecurityElement.Escape(sSerialNumber)
                                 + "</NoCertificado>"
-                                + "<VersionPKI>" + sVersionPKI + "</VersionPKI>"
+                                + "<VersionPKI>" + SecurityElement.Escape(sVersionPKI) + "</VersionPKI>"
                                 + "<Error>" + sErrorValidacion + "</Error></DatosFirma>" + '\n';
 
                 // validar firmante y certificado en BD
@@ -1547,14 +1568,14 @@ namespace ModuloPKI
                         cert.Import(nodeDatosFirma.InnerText);
                         CAPICOM.Certificate selectedCert = (CAPICOM.Certificate)cert;
 
-                        selectedCert.Display();
-
                         this.vdValidarChainCert(selectedCert, "VALIDACION1");
                     }
                 }
 
-                vdValidarCertificadoVsBD(sAutor, sSubjectName, sIssuerName, sSerialNumber, lngIDTipoDoc, sIdFirma,
-                                         bVerifyAutorizado, sIdUsuario, sIdFirmaExterno);
+                // Con sX509 no se suministra la BD, y no hay conexion contra la cual validar
+                if (sX509.Trim().Length == 0)
+                    vdValidarCertificadoVsBD(sAutor, sSubjectName, sIssuerName, sSerialNumber, lngIDTipoDoc, sIdFirma,
+                                             bVerifyAutorizado, sIdUsuario, sIdFirmaExterno);
             }
 
             return bFirmaValida;
@@ -1588,10 +1609,15 @@ namespace ModuloPKI
                 cmd.Parameters.AddWithValue("?", strSerialNumber ?? "");
                 OleDbDataReader rs  = cmd.ExecuteReader();
 
-                if (!rs.Read())
-                    throw new Exception(sMsgError);
-                
-                rs.Close();
+                try
+                {
+                    if (!rs.Read())
+                        throw new Exception(sMsgError);
+                }
+                finally
+                {
+                    rs.Close();
+                }
             }
         }
     }

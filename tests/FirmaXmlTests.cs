@@ -117,7 +117,7 @@ namespace ModuloPKI.Tests
             Assert.Equal(firma.getVersionPKI(), datos["VersionPKI"].InnerText);
 
             string reporte;
-            Assert.True(Validar(xml, Convert.ToBase64String(entorno.Firmante.X509.RawData), "", false, "", "", out reporte), reporte);
+            Assert.True(Validar(xml, Convert.ToBase64String(entorno.Firmante.X509.RawData), "", true, "", "", out reporte), reporte);
             Assert.Contains("FirmaValida='SI'><Nodos>Dato</Nodos><Autor>CN=Firmante Prueba, O=ModuloPKI Pruebas</Autor>", reporte);
         }
 
@@ -136,6 +136,10 @@ namespace ModuloPKI.Tests
             string xml = firma.sFirmarXML(Doc, "Dato", ",", false), reporte;
             Assert.Contains(Entorno.SujetoServidor, xml);
             Assert.True(Validar(xml, "x", "", false, "", "", out reporte), reporte);
+
+            f = f.AddYears(3);
+            Assert.Contains("no se halla vigente", Mensaje(() => firma.strSeleccionarCertificado(f.Year.ToString(), f.Month.ToString(),
+                            f.Day.ToString(), f.Hour.ToString(), f.Minute.ToString(), f.Second.ToString(), Entorno.SujetoServidor, Entorno.ConexionBD)));
         }
 
         [Fact]
@@ -148,7 +152,10 @@ namespace ModuloPKI.Tests
             string id = firma.s_GetIDFirma();
             xml = Entorno.Elegir().sFirmarXML(xml, "Otro", ",", false);
 
-            Assert.True(Validar(xml, "", Entorno.ConexionBD, true, usuario, "", out reporte), reporte);
+            string conexiones = "SELECT COUNT(*) FROM information_schema.PROCESSLIST WHERE USER = 'pki'";
+            object abiertas = Entorno.Sql(conexiones);
+            Assert.True(Validar(xml, "", Entorno.ConexionBD + ";Pooling=false", true, usuario, "", out reporte), reporte);
+            Assert.Equal(abiertas, Entorno.Sql(conexiones));
             Assert.Contains("<DatosFirma ID='" + id + "' FirmaValida='SI'><Nodos>Dato,Otro</Nodos>", reporte);
             Assert.Contains("<Nodos>Otro,Signature@Id=" + id + "</Nodos>", reporte);
             firma.vdValidarFirmaAutorizada(entorno.Firmante.Serial, 7, id, usuario, Entorno.ConexionBD);
@@ -171,6 +178,16 @@ namespace ModuloPKI.Tests
             Assert.Contains("Solo debe suministrar un parametro", Mensaje(() => Validar(xml, "x", Entorno.ConexionBD, false, "", "", out reporte)));
             Assert.Contains("Debe suministrar uno de los dos", Mensaje(() => Validar(xml, " ", "", false, "", "", out reporte)));
             Assert.False(Validar(Doc, "x", "", false, "", "", out reporte));
+
+            // The signature is checked with its certificate's key, not with the other key in its KeyInfo.
+            Assert.False(Validar(xml.Replace(Convert.ToBase64String(entorno.Firmante.X509.RawData),
+                                             Convert.ToBase64String(entorno.Firmante2.X509.RawData)), "x", "", false, "", "", out reporte));
+
+            // The report stays well-formed XML whatever text the signature's data holds.
+            Validar(xml.Replace("<Hora>", "<Hora>&amp;"), "x", "", false, "", "", out reporte);
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml(reporte);
+            Assert.StartsWith("&", doc.SelectSingleNode("//Hora").InnerText);
         }
 
         [Fact]

@@ -96,11 +96,6 @@ namespace CAPICOM
 
         public PublicKey PublicKey() { return new PublicKey(cert.PublicKey.Oid); }
 
-        // CAPICOM shows the certificate in a dialog; there is none here.
-        public void Display()
-        {
-        }
-
         public PrivateKey PrivateKey
         {
             get
