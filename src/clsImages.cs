@@ -49,7 +49,7 @@ namespace ModuloPKI
             String sTipoImage = "";
             Byte[] bteImagenFirma=null;
             FileStream oFs;
-            OleDbConnection oCon;
+            OleDbConnection oCon = null;
             OleDbCommand oCmd;
             OleDbParameter param;
 
@@ -129,11 +129,15 @@ namespace ModuloPKI
                 oCon.Open();
 
                 oCmd.ExecuteNonQuery();
-                oCon.Close();
             }
             catch (Exception ex)
             {
                 throw new Exception("No fue posible cargar la imagen a la base de datos. Ruta: " + sPathImagenFirma, ex);
+            }
+            finally
+            {
+                if (oCon != null)
+                    oCon.Close();
             }
             #endregion
 
@@ -168,7 +172,7 @@ namespace ModuloPKI
             OleDbDataReader oRs = null;
             Byte[] bteImagenFirma;
             MemoryStream stream;
-            FileStream fs;
+            FileStream fs = null;
 
             if (m_StringConnectionBD.Trim().Length == 0)
                 throw new Exception("Aun no ha establecido la propiedad StringConnectionBD.");
@@ -214,13 +218,18 @@ namespace ModuloPKI
                         ReadWriteStream(stream, fs);
                     }
                 }
-                oRs.Close();
-
                 return sPathImagenFirma;
             }
             catch (Exception ex)
             {
                 throw new Exception("No fue posible leer la imagen de la base de datos. Usuario: " + sUsuario, ex);
+            }
+            finally
+            {
+                if (oRs != null)
+                    oRs.Close();
+                if (fs != null)
+                    fs.Close();
             }
             #endregion
 
@@ -422,7 +431,8 @@ namespace ModuloPKI
 
             // The file is written in the decoded image's own format; the extension in the path
             // does not choose the encoder.
-            oImage.Save(sPathImgDestino);
+            using (oImage)
+                oImage.Save(sPathImgDestino);
         }
         /// <summary>
         /// Retorna en una cadena la extension de la imagen .Ext con punto al inicio
@@ -536,10 +546,10 @@ namespace ModuloPKI
                 if (!File.Exists(sPathImage))
                     return sImage64;
 
-                oImage = Image.FromFile(sPathImage);
                 // RawFormat keeps the file's original encoding, so a JPEG is returned as JPEG
                 // bytes and not re-encoded as another type.
-                sImage64 = ImageToBase64(oImage, oImage.RawFormat);
+                using (oImage = Image.FromFile(sPathImage))
+                    sImage64 = ImageToBase64(oImage, oImage.RawFormat);
             }
             catch (Exception)
             {
@@ -588,7 +598,7 @@ namespace ModuloPKI
            try 
            { 
                //Abrir el archivo especificado 
-               FileStream output = new FileStream(sPathInPutFile, FileMode.Open); 
+               FileStream output = new FileStream(sPathInPutFile, FileMode.Open, FileAccess.Read); 
                //devolver el archivo como un rreglo de bytes 
                return ConvertStreamToByte(output); 
            } 
