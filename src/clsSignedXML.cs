@@ -154,11 +154,11 @@ namespace ModuloPKI
 
                 _sSerialNumber = sSerialNumber;
             }
-            catch ( Exception ex_1)
+            catch ( Exception ex)
             {
                 throw new Exception( 
-                                     "** Message: " + ex_1.Message + " ** Source: " + ex_1.Source + 
-                                     " ** StackTrace: " + ex_1.StackTrace + " ** TargetSite: " + ex_1.TargetSite);
+                                     "** Message: " + ex.Message + " ** Source: " + ex.Source + 
+                                     " ** StackTrace: " + ex.StackTrace + " ** TargetSite: " + ex.TargetSite);
             }
         }
 
@@ -198,13 +198,13 @@ namespace ModuloPKI
                 doc.LoadXml(strDocXML);
 
                 // firmas
-                XmlNode node_0 = doc.SelectSingleNode("//*[name()='FirmasXmlTMS']");
+                XmlNode nodeFirmas = doc.SelectSingleNode("//*[name()='FirmasXmlTMS']");
 
-                if (node_0 == null)
+                if (nodeFirmas == null)
                 {
                     // crear entorno firmas
                     XmlNode node  = doc.CreateNode(XmlNodeType.Element, "FirmasXmlTMS", "");
-                    node_0        = doc.DocumentElement.AppendChild(node);
+                    nodeFirmas    = doc.DocumentElement.AppendChild(node);
                 }
 
                 strXPath = sArmarXPathParaFirmar(strIdNodos, strSeparador_IdNodos);
@@ -261,12 +261,12 @@ namespace ModuloPKI
 
                 Reference reference = new Reference("");
 
-                XmlDsigXPathTransform xpt_1 = new XmlDsigXPathTransform();
-                xpt_1.LoadInnerXml(sDoc.ChildNodes);
-                reference.AddTransform(xpt_1);
+                XmlDsigXPathTransform xpathTransform = new XmlDsigXPathTransform();
+                xpathTransform.LoadInnerXml(sDoc.ChildNodes);
+                reference.AddTransform(xpathTransform);
 
-                XmlDsigEnvelopedSignatureTransform xpt_2 = new XmlDsigEnvelopedSignatureTransform();
-                reference.AddTransform(xpt_2);
+                XmlDsigEnvelopedSignatureTransform envelopedTransform = new XmlDsigEnvelopedSignatureTransform();
+                reference.AddTransform(envelopedTransform);
 
                 signedXml.AddReference(reference);
 
@@ -359,16 +359,16 @@ namespace ModuloPKI
                 // agregar datos de firma
                 XmlNode signature           = doc.CreateNode(XmlNodeType.Element, "Signature", "");
                 signature.InnerXml          = signedXml.GetXml().OuterXml;
-                node_0.AppendChild(signature);
+                nodeFirmas.AppendChild(signature);
 
                 signature.ParentNode.ReplaceChild(signature.FirstChild, signature);
                 strXMLFirmado               = doc.InnerXml;
             }
-            catch (Exception ex_1)
+            catch (Exception ex)
             {
                 throw new Exception(
-                                     "** sFirmarXML2():::Message: " + ex_1.Message + " ** Source: " + ex_1.Source +
-                                     " ** StackTrace: " + ex_1.StackTrace + " ** TargetSite: " + ex_1.TargetSite);
+                                     "** sFirmarXML2():::Message: " + ex.Message + " ** Source: " + ex.Source +
+                                     " ** StackTrace: " + ex.StackTrace + " ** TargetSite: " + ex.TargetSite);
             }
 
             this.sIDFirmaGenerada       = sSig;
@@ -447,10 +447,10 @@ namespace ModuloPKI
                         strXMLFirmas = strXMLFirmas + sDatosFirma;
                 }
             }
-            catch (Exception ex_1)
+            catch (Exception ex)
             {
-                throw new Exception("** Message: " + ex_1.Message + " ** Source: " + ex_1.Source +
-                                    " ** StackTrace: " + ex_1.StackTrace + " ** TargetSite: " + ex_1.TargetSite);
+                throw new Exception("** Message: " + ex.Message + " ** Source: " + ex.Source +
+                                    " ** StackTrace: " + ex.StackTrace + " ** TargetSite: " + ex.TargetSite);
             }
             finally
             {
@@ -649,13 +649,13 @@ namespace ModuloPKI
                 throw new Exception("Debe seleccionar un certificado de firma válido.\n\nFirma de PDF.");
 
             PdfConverter pdfConverter   = null;
-            Document pdfDocument_1      = null;
-            PdfPage newPage_1           = null;
-            AddElementResult result_1   = null;
+            Document pdfDocument        = null;
+            PdfPage pdfPage             = null;
+            AddElementResult result     = null;
             DigitalCertificate digCert  = null;
 
             RectangleF rect             = new RectangleF(x, y, 0, 0);
-            ImageElement imageElement_1 = null;
+            ImageElement imageElement   = null;
 
             string strID = "";
             this.sIDFirmaGenerada = "";
@@ -681,10 +681,10 @@ namespace ModuloPKI
                 try
                 {
                     pdfConverter.PdfDocumentOptions.PrependPDFFileArray = new String[] { sPathPDFIn };
-                    pdfDocument_1           = pdfConverter.GetPdfDocumentObjectFromHtmlString("");
+                    pdfDocument             = pdfConverter.GetPdfDocumentObjectFromHtmlString("");
                     
-                    if(pdfDocument_1.Pages.Count> 0)
-                        pdfDocument_1.RemovePage(pdfDocument_1.Pages.Count - 1);
+                    if(pdfDocument.Pages.Count> 0)
+                        pdfDocument.RemovePage(pdfDocument.Pages.Count - 1);
                 }
                 catch(Exception ex1)
                 {
@@ -696,37 +696,37 @@ namespace ModuloPKI
                     if (iPaginaFirma < 1) 
                         iPaginaFirma = 1;
 
-                    if (iPaginaFirma > pdfDocument_1.Pages.Count)
+                    if (iPaginaFirma > pdfDocument.Pages.Count)
                     {
-                        newPage_1   = pdfDocument_1.AddPage();
+                        pdfPage     = pdfDocument.AddPage();
                     } else
-                        newPage_1   = pdfDocument_1.Pages[iPaginaFirma - 1];
+                        pdfPage     = pdfDocument.Pages[iPaginaFirma - 1];
                 
                     // Crear el objeto del image
                     
                     if (File.Exists(sPathImgFirma))
                     {
-                        imageElement_1  = new ImageElement(x, y, sPathImgFirma);
-                        if (y + imageElement_1.ImageObj.Size.Height > newPage_1.PageSize.Height)
+                        imageElement    = new ImageElement(x, y, sPathImgFirma);
+                        if (y + imageElement.ImageObj.Size.Height > pdfPage.PageSize.Height)
                         {
                             iPaginaFirma++;
 
-                            if (iPaginaFirma > pdfDocument_1.Pages.Count)
+                            if (iPaginaFirma > pdfDocument.Pages.Count)
                             {
-                                newPage_1   = pdfDocument_1.AddPage();
+                                pdfPage     = pdfDocument.AddPage();
                             }
 
                             else
-                                newPage_1   = pdfDocument_1.Pages[iPaginaFirma - 1];
+                                pdfPage     = pdfDocument.Pages[iPaginaFirma - 1];
 
                             y               = 20;
 
-                            imageElement_1  = new ImageElement(x, y, sPathImgFirma);
+                            imageElement    = new ImageElement(x, y, sPathImgFirma);
                         }
 
                         // Add te element into the document.
-                        result_1            = newPage_1.AddElement(imageElement_1);
-                        rect                = result_1.EndPageBounds;
+                        result              = pdfPage.AddElement(imageElement);
+                        rect                = result.EndPageBounds;
                     }
                 }
                 catch(Exception ex2)
@@ -761,15 +761,15 @@ namespace ModuloPKI
                     digSignEle.ContactInfo              = signature_ContactInfo;
                     digSignEle.Location                 = signature_Location;
 
-                    result_1                            = newPage_1.AddElement(digSignEle);
+                    result                              = pdfPage.AddElement(digSignEle);
 
-                    pdfDocument_1.AddBookmark("FirmaPdfTMS EndPageIndex:" + result_1.EndPageIndex
-                                            + "|X:" + (int)result_1.EndPageBounds.X
-                                            + "|Y:" + (int)result_1.EndPageBounds.Y
-                                            + "|Height:" + (int)result_1.EndPageBounds.Height
-                                            + "|Width:" + (int)result_1.EndPageBounds.Width
-                                            + "|Bottom:" + (int)result_1.EndPageBounds.Bottom,
-                                             new ExplicitDestination(newPage_1, new PointF(rect.X, rect.Y)));
+                    pdfDocument.AddBookmark("FirmaPdfTMS EndPageIndex:" + result.EndPageIndex
+                                            + "|X:" + (int)result.EndPageBounds.X
+                                            + "|Y:" + (int)result.EndPageBounds.Y
+                                            + "|Height:" + (int)result.EndPageBounds.Height
+                                            + "|Width:" + (int)result.EndPageBounds.Width
+                                            + "|Bottom:" + (int)result.EndPageBounds.Bottom,
+                                             new ExplicitDestination(pdfPage, new PointF(rect.X, rect.Y)));
                 }
                 catch(Exception ex4)
                 {
@@ -779,10 +779,10 @@ namespace ModuloPKI
                 try
                 {
                     // Save the document.
-                    pdfDocument_1.Save(sPathPDFOut);
+                    pdfDocument.Save(sPathPDFOut);
 
                     // Close the opener document.
-                    pdfDocument_1.Close();
+                    pdfDocument.Close();
                 }
                 catch(Exception ex5)
                 {
@@ -862,14 +862,14 @@ namespace ModuloPKI
             char[] charSeparators = new char[] { '|' };
             char[] charSeparatorsAtt = new char[] { ':' };
 
-            Document pdfDocument1   = new Document(sPathPdf, m_strPasswordPDF);
+            Document pdfDocument    = new Document(sPathPdf, m_strPasswordPDF);
             String[] pairs;
             String[] keys;
             String text;
             String sVal;
             String sKey;
 
-            foreach (Bookmark bookmark in pdfDocument1.Bookmarks)
+            foreach (Bookmark bookmark in pdfDocument.Bookmarks)
             {
                 text = bookmark.Text;
                 if (text.IndexOf("FirmaPdfTMS") == 0)
@@ -919,7 +919,7 @@ namespace ModuloPKI
                 }
             }
 
-            pdfDocument1.Close();
+            pdfDocument.Close();
 
             if (bFirmaPDF)
             {
