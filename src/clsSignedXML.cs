@@ -66,9 +66,7 @@ namespace ModuloPKI
 
         public string getVersionPKI()
         {
-            Assembly dd = Assembly.GetExecutingAssembly();
-            String VersionPKI = dd.GetName().Version.ToString();
-            return VersionPKI;
+            return Assembly.GetExecutingAssembly().GetName().Version.ToString();
         }
 
         public void vdAsignarURL_CA ( string strURL_CA, string strTimeOut )
@@ -589,7 +587,7 @@ namespace ModuloPKI
             string sHour = System.DateTime.Now.Hour.ToString();
             string sMinute = System.DateTime.Now.Minute.ToString();
             string sSecond = System.DateTime.Now.Second.ToString();
-            string sIDTipoDoc = "";
+            string sIdCert = "";
             string sCadenaConBDCerts = "";
 
 
@@ -598,7 +596,7 @@ namespace ModuloPKI
             objFirmaXML.vdAsignarURL_CA(sURL_CRL, "30000");
 
             objFirmaXML.vdSeleccionarCertificado(sYear, sMonth, sDay, 
-                        sHour, sMinute, sSecond, sIDTipoDoc, sCadenaConBDCerts);
+                        sHour, sMinute, sSecond, sIdCert, sCadenaConBDCerts);
 
             sXMLReg = "";
             sXMLReg += "<TMS>";
@@ -937,9 +935,9 @@ namespace ModuloPKI
         public string strValidarCertEnCRL(string sSerialNumber)
         {
             string strResult = "";
-            ModuloPKI.clsValidarCert objValCertZip = new ModuloPKI.clsValidarCert();
+            ModuloPKI.clsValidarCert objValCert = new ModuloPKI.clsValidarCert();
 
-            strResult = objValCertZip.strValidarCert(this.strURL_CA, sSerialNumber, this.intTimeOut);
+            strResult = objValCert.strValidarCert(this.strURL_CA, sSerialNumber, this.intTimeOut);
 
             return strResult;
         }
@@ -1452,7 +1450,7 @@ namespace ModuloPKI
         {
             string sAutor           = "";
             string sSerialNumber     = "";
-            string sNodosNoFirmados = "";
+            string sNodosFirmados   = "";
             string sVersionPKI      = "";
             string sFecha           = "";
             string sHora            = "";
@@ -1463,9 +1461,9 @@ namespace ModuloPKI
             XmlElement xFirmaExistente  = (XmlElement)lFirmasExistentes.Item(i);
             string sIdFirma             = xFirmaExistente.GetAttribute("Id");
 
-            // Validacion nodos no firmados
-            string strXmlNodosNoFirmados = "./*[name()='SignedInfo']/*[name()='Reference']/*[name()='Transforms']/*[name()='Transform']/*[name()='XPath']";
-            XmlNode nodeTemp = xFirmaExistente.SelectSingleNode(strXmlNodosNoFirmados);
+            // Nodos firmados: los que selecciona el XPath de la firma
+            string strXPathNodosFirmados = "./*[name()='SignedInfo']/*[name()='Reference']/*[name()='Transforms']/*[name()='Transform']/*[name()='XPath']";
+            XmlNode nodeTemp = xFirmaExistente.SelectSingleNode(strXPathNodosFirmados);
             if (nodeTemp != null)
             {
 
@@ -1476,21 +1474,20 @@ namespace ModuloPKI
 
                 for (int j = 0; j < xNodosFirmados.Count; j++)
                 {
-                    XmlElement Elem1 = (XmlElement)xNodosFirmados.Item(j);
-                    XmlNode copynode = xNodosFirmados.Item(j);
-                    newRoot.InnerXml = newRoot.InnerXml + copynode.OuterXml;
+                    XmlElement xNodoFirmado = (XmlElement)xNodosFirmados.Item(j);
+                    newRoot.InnerXml = newRoot.InnerXml + xNodoFirmado.OuterXml;
                     if (j > 0)
-                        sNodosNoFirmados += ",";
-                    sNodosNoFirmados += Elem1.Name;
-                    if (Elem1.Name.ToString().Equals("Signature"))
-                        sNodosNoFirmados += "@Id=" + SecurityElement.Escape(Elem1.GetAttribute("Id"));
+                        sNodosFirmados += ",";
+                    sNodosFirmados += xNodoFirmado.Name;
+                    if (xNodoFirmado.Name.Equals("Signature"))
+                        sNodosFirmados += "@Id=" + SecurityElement.Escape(xNodoFirmado.GetAttribute("Id"));
                 }
 
                 documentRoot.AppendChild(newRoot);
 
                 SignedXml signedXml = new SignedXml(documentRoot);
 
-                String bolSiValida = "NO";
+                String sFirmaValida = "NO";
                 string sErrorValidacion = "";
                 try
                 {
@@ -1505,9 +1502,9 @@ namespace ModuloPKI
                             x509Data = (KeyInfoX509Data)clause;
 
                     if (signedXml.CheckSignature((X509Certificate2)x509Data.Certificates[0], true))
-                        bolSiValida = "SI";
+                        sFirmaValida = "SI";
 
-                    bFirmaValida = bolSiValida.Equals("SI");
+                    bFirmaValida = sFirmaValida.Equals("SI");
                 }
                 catch (Exception e)
                 {
@@ -1524,7 +1521,7 @@ namespace ModuloPKI
                     { }
                 }
 
-                sNodosNoFirmados            = "<Nodos>" + sNodosNoFirmados + "</Nodos>";
+                sNodosFirmados              = "<Nodos>" + sNodosFirmados + "</Nodos>";
 
                 string sXPath = "./*[name()='Object'][@Id='objProp" + sIdFirma
                                     + "']/*[name()='SignatureProperties']/*[name()='SignatureProperty']/*[name()='DatosFirma']";
@@ -1548,8 +1545,8 @@ namespace ModuloPKI
                 }
 
                 sDatosFirma = "<DatosFirma ID='"    + SecurityElement.Escape(sIdFirma)
-                                + "' FirmaValida='" + bolSiValida + "'>"
-                                + sNodosNoFirmados + "<Autor>"    + sAutor
+                                + "' FirmaValida='" + sFirmaValida + "'>"
+                                + sNodosFirmados + "<Autor>"    + sAutor
                                 + "</Autor><Fecha>" + SecurityElement.Escape(sFecha)
                                 + "</Fecha><Hora>" + SecurityElement.Escape(sHora)
                                 + "</Hora><NoCertificado>" + SecurityElement.Escape(sSerialNumber)
