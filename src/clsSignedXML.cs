@@ -146,9 +146,9 @@ namespace ModuloPKI
                                 sIdCert, sCadenaConBDCerts);
 
                 if (rsa == null)
-                    throw new Exception(clsMessages.ChooseCertKeyAlgorithm.ToString() + '\n' +
+                    throw new Exception(clsMessages.ChooseCertKeyAlgorithm + '\n' +
                                     "No fue posible establecer la clave." + '\n' +
-                                    clsMessages.ExceptionTitle.ToString()); 
+                                    clsMessages.ExceptionTitle); 
 
                 _sSerialNumber = sSerialNumber;
             }
@@ -231,8 +231,7 @@ namespace ModuloPKI
 
                 for (int i = 0; i < xXPathNodos.Count; i++)
                 {
-                    XmlNode copynode = xXPathNodos.Item(i);
-                    newRoot.InnerXml = newRoot.InnerXml + copynode.OuterXml;
+                    newRoot.InnerXml = newRoot.InnerXml + xXPathNodos.Item(i).OuterXml;
                 }
 
                 documentRoot.AppendChild(newRoot);
@@ -1120,8 +1119,8 @@ namespace ModuloPKI
             sNomFirmante = sSubjectName;
 
             if (oCert.PublicKey().Algorithm.FriendlyName != "RSA")
-                throw new Exception(clsMessages.ChooseCertKeyAlgorithm.ToString() + '\n' +
-                                        clsMessages.ExceptionTitle.ToString());
+                throw new Exception(clsMessages.ChooseCertKeyAlgorithm + '\n' +
+                                        clsMessages.ExceptionTitle);
 
 			CspParameters cp = new CspParameters();
 
@@ -1158,9 +1157,7 @@ namespace ModuloPKI
 
             int iLength             = sSerialInvert.Length;
 
-            decimal decMod          = iLength % 2;
-
-            if (decMod != 0)
+            if (iLength % 2 != 0)
                 return sSerialInvert;
 
             sSerialInvert           = "";
@@ -1185,7 +1182,7 @@ namespace ModuloPKI
 
             int iPosOld = -1;
 
-            char[] charSeparators = new char[] { Convert.ToChar(",") };
+            char[] charSeparators = new char[] { ',' };
 
             String[] sCNName = sSubjectName.Split(charSeparators);
             for (int i = 0; i < sCNName.Length; i++)
@@ -1226,7 +1223,7 @@ namespace ModuloPKI
 
             int iPosOld         = -1;
 
-            char[] charSeparators = new char[] { Convert.ToChar(",") };
+            char[] charSeparators = new char[] { ',' };
 
             String[] sCNName    = sSubjectName.Split(charSeparators);
             for (int i = 0; i < sCNName.Length; i++)
@@ -1256,8 +1253,11 @@ namespace ModuloPKI
         {
             int lngStatus;
 
-            int v = 47;
-            ICert.IsValid().CheckFlag = (CAPICOM.CAPICOM_CHECK_FLAG)v;
+            ICert.IsValid().CheckFlag = CAPICOM.CAPICOM_CHECK_FLAG.CAPICOM_CHECK_TRUSTED_ROOT
+                                        | CAPICOM.CAPICOM_CHECK_FLAG.CAPICOM_CHECK_TIME_VALIDITY
+                                        | CAPICOM.CAPICOM_CHECK_FLAG.CAPICOM_CHECK_SIGNATURE_VALIDITY
+                                        | CAPICOM.CAPICOM_CHECK_FLAG.CAPICOM_CHECK_ONLINE_REVOCATION_STATUS
+                                        | CAPICOM.CAPICOM_CHECK_FLAG.CAPICOM_CHECK_COMPLETE_CHAIN;
 
             if(ICert.IsValid().Result)
                 return;
@@ -1492,7 +1492,7 @@ namespace ModuloPKI
                 try
                 {
 
-                    signedXml.LoadXml((XmlElement)xFirmaExistente);
+                    signedXml.LoadXml(xFirmaExistente);
                     signedXml.SafeCanonicalizationMethods.Add(SignedXml.XmlDsigXPathTransformUrl);
 
                     // La firma se verifica con la clave del certificado X509 de la firma, no con otra clave de su KeyInfo
@@ -1563,9 +1563,7 @@ namespace ModuloPKI
                     {
                         CAPICOM.Certificate cert        = new CAPICOM.Certificate();
                         cert.Import(nodeDatosFirma.InnerText);
-                        CAPICOM.Certificate selectedCert = (CAPICOM.Certificate)cert;
-
-                        this.vdValidarChainCert(selectedCert, "VALIDACION1");
+                        this.vdValidarChainCert(cert, "VALIDACION1");
                     }
                 }
 
